@@ -1,0 +1,10 @@
+namespace DesktopMascot.Scripting.Parsing;
+
+public sealed class ScriptParseException : System.Exception
+{
+    /// <summary>
+    /// Source location where parsing failed; it is get-only, so it cannot change after
+    /// construction.
+    /// </summary>
+    public Lexing.SourcePosition Position { get; }
+}

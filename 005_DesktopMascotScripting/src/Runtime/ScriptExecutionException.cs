@@ -1,0 +1,11 @@
+using DesktopMascot.Scripting.Lexing;
+
+namespace DesktopMascot.Scripting.Runtime;
+
+/// <summary>
+/// Script error tied to the source position of the statement that failed.
+/// </summary>
+public sealed class ScriptExecutionException : Exception
+{
+    public SourcePosition Position { get; }
+}
