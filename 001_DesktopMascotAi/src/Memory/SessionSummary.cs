@@ -32,7 +32,7 @@ public sealed class SummaryGenerator
         var messages = await _conversations.GetRecentMessagesAsync(sessionId, 100, cancellationToken);
         // Any role other than User gets the mascot label.
         var transcript = string.Join("\n", messages.Select(x =>
-            $"{(x.Role == MessageRole.User ? "ユーザ" : "マスコット")}: {x.Content}"));
+            $"{((MessageRole)x.Role == MessageRole.User ? "ユーザ" : "マスコット")}: {x.Content}"));
         var request = new ChatRequest
         {
             ModelId = _modelId,

@@ -126,7 +126,7 @@ public sealed class OpenAIChatClient : IChatClient
         {
             ReasoningEffort.None => ChatReasoningEffortLevel.None,
             ReasoningEffort.Low => ChatReasoningEffortLevel.Low,
-            ReasoningEffort.High or ReasoningEffort.XHigh => ChatReasoningEffortLevel.High,
+            ReasoningEffort.High or ReasoningEffort.Max => ChatReasoningEffortLevel.High,
             _ => ChatReasoningEffortLevel.Medium
         };
         foreach (var tool in request.Tools)

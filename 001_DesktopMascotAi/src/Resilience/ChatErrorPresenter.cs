@@ -20,23 +20,23 @@ public sealed class ChatErrorPresenter
         // face.
         if (exception is ChatClientException { Code: "missing_api_key" })
             return new("まだお話しする準備ができていません。設定から API キーを登録してください",
-                Expression.Sleepy,
+                Expression.Sleep,
                 OpenSettings: true);
         if (exception is ChatClientException { StatusCode: 401 })
-            return new("API キーが正しくないようです", Expression.Confused, OpenSettings: true);
+            return new("API キーが正しくないようです", Expression.Sweat, OpenSettings: true);
         // Only the 429 form carrying RetryAfter reaches this branch; 1.2 seconds rounds up to "2
         // 秒".
         if (exception is ChatClientException { StatusCode: 429, RetryAfter: { } retryAfter })
             return new($"少し混み合っています。{Math.Ceiling(retryAfter.TotalSeconds):0} 秒後にもう一度試します",
-                Expression.Thinking);
+                Expression.Think);
         if (exception is ClientResultException { Status: 401 })
-            return new("API キーが正しくないようです", Expression.Confused, OpenSettings: true);
+            return new("API キーが正しくないようです", Expression.Sweat, OpenSettings: true);
         if (exception is ClientResultException { Status: 429 })
-            return new("少し混み合っています。しばらくしてからもう一度試します", Expression.Thinking);
+            return new("少し混み合っています。しばらくしてからもう一度試します", Expression.Think);
         if (exception is HttpRequestException)
-            return new("インターネットにつながらないみたい…", Expression.Confused);
+            return new("インターネットにつながらないみたい…", Expression.Sweat);
 
         // Anything unmatched falls through here, showing the log ID for support lookup.
-        return new($"うまくお返事できませんでした（ログ ID: {logId}）", Expression.ErrorUnknown);
+        return new($"うまくお返事できませんでした（ログ ID: {logId}）", Expression.Sad);
     }
 }

@@ -60,11 +60,11 @@ public sealed class ResilientChatClient : IChatClient
             }
             catch (OperationCanceledException) when (!overall.IsCancellationRequested)
             {
-                throw new ChatClientException(ProviderId, "AI の応答が一定時間止まったため、処理を中断しました。") { IsTransient = true };
+                throw new ChatClientException(ProviderId, "AI の応答が一定時間止まったため、処理を中断しました。", isTransient: true);
             }
             catch (TimeoutException ex)
             {
-                throw new ChatClientException(ProviderId, "AI の応答が一定時間止まったため、処理を中断しました。", ex) { IsTransient = true };
+                throw new ChatClientException(ProviderId, "AI の応答が一定時間止まったため、処理を中断しました。", isTransient: true, innerException: ex);
             }
 
             yield return current;

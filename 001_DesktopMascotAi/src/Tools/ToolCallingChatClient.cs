@@ -78,7 +78,7 @@ public sealed class ToolCallingChatClient(
     private ChatRequest WithTools(ChatRequest request) =>
         request.Workload != ChatWorkload.Conversation || request.Tools.Count > 0 || catalog.Definitions.Count == 0
             ? request
-            : request with { Tools = catalog.Definitions, Effort = ReasoningEffort.Off };
+            : request with { Tools = catalog.Definitions, Effort = ReasoningEffort.None };
 
     private async Task<ChatRequest> ContinueAsync(ChatRequest request, ChatResult result, CancellationToken ct)
     {

@@ -74,3 +74,13 @@ public sealed class ChatClientException : Exception
     public bool IsTransient { get; }
     public TimeSpan? RetryAfter { get; }
 }
+
+/// <summary>プロバイダが提供するモデルの能力。</summary>
+public sealed record ModelDescriptor(
+    string Id,
+    string DisplayName,
+    int ContextWindow,
+    int MaxOutput,
+    bool Streaming,
+    bool ToolUse,
+    bool StructuredOutput);

@@ -33,7 +33,7 @@ public sealed record ChatRequest
 
     /// <summary>Operational label, preserved source-only (never sent to the provider). Lets a streaming
     /// consumer filter on what the call is *for* — e.g. the wake loop draining only its own
-    /// <see cref="ChatWorkload.Dialogue"/> turns instead of being starved by a housekeeper's
-    /// <see cref="ChatWorkload.Journal"/> chatter on the same provider.</summary>
-    public ChatWorkload Workload { get; init; } = ChatWorkload.Dialogue;
+    /// <see cref="ChatWorkload.Conversation"/> turns instead of being starved by a housekeeper's
+    /// <see cref="ChatWorkload.Background"/> chatter on the same provider.</summary>
+    public ChatWorkload Workload { get; init; } = ChatWorkload.Conversation;
 }

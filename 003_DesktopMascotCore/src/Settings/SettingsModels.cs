@@ -22,3 +22,40 @@ public sealed record PrivacySettings(bool StoreRawResponses = true, int RawRespo
 public sealed record CostSettings(double MonthlyLimitUsd = 0, int WarnAtPercent = 80);
 
 public sealed record EventSettings(bool HourlyChime = true, bool IdleTalk = false, int IdleTalkIntervalMinutes = 30, int IdleTalkDailyLimit = 10);
+
+public sealed record HotkeySettings(string ToggleMascot = "Ctrl+Shift+M", string OpenChat = "Ctrl+Shift+C");
+
+/// <summary>
+/// Permissions the user granted, keyed by plugin name; the value lists the permission names
+/// separated by commas.
+/// </summary>
+public sealed record PluginSettings
+{
+    public IReadOnlyDictionary<string, string> GrantedPermissions { get; init; } = new Dictionary<string, string>();
+}
+
+public sealed record ProviderSettings(string Id, IReadOnlyList<ModelSettings> Models);
+
+public sealed record ModelSettings(
+    string Id,
+    string DisplayName,
+    int ContextWindow,
+    int MaxOutput,
+    bool Streaming,
+    bool ToolUse,
+    bool StructuredOutput,
+    IReadOnlyList<string> Roles,
+    double InputUsdPerMTok,
+    double OutputUsdPerMTok);
+
+public static class DefaultProviders
+{
+    public static IReadOnlyList<ProviderSettings> Create() =>
+    [
+        new("openai",
+        [
+            new("gpt-5.6-sol", "GPT-5.6 Sol", 400_000, 128_000, true, true, true, ["chat", "summarize", "extract"], 1.25, 10),
+            new("text-embedding-3-small", "text-embedding-3-small", 8_191, 0, false, false, false, ["embedding"], 0.02, 0),
+        ]),
+    ];
+}

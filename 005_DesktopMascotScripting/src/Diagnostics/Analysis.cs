@@ -3,6 +3,8 @@ using DesktopMascot.Scripting.Lexing;
 using DesktopMascot.Scripting.Parsing;
 namespace DesktopMascot.Scripting.Diagnostics;
 
+public enum DiagnosticSeverity { Warning, Error }
+
 public sealed record ScriptDiagnostic(DiagnosticSeverity Severity, string Code, string Message, string FilePath, int Line, int Column);
 /// <summary>
 /// Warnings do not fail a compilation; only Error severity does.

@@ -24,3 +24,23 @@ public sealed class ScriptLexException(string message, SourcePosition position) 
 {
     public SourcePosition Position { get; } = position;
 }
+
+public enum TokenKind
+{
+    Identifier,
+    Integer,
+    String,
+    Boolean,
+    Operator,
+    LeftParen,
+    RightParen,
+    Comma,
+    Semicolon,
+    Colon,
+    Question,
+    NewLine,
+    EndOfLine,
+    EndOfFile,
+}
+
+public enum ScriptLineKind { Empty, Comment, Message, Command, Expression }

@@ -3,12 +3,6 @@ using DesktopMascot.Scripting.Lexing;
 namespace DesktopMascot.Scripting.Parsing;
 
 /// <summary>
-/// Base of every statement node; each node carries the source position where it appears, so later
-/// stages can report errors against the script text.
-/// </summary>
-public abstract record Statement(SourcePosition Position);
-
-/// <summary>
 /// Arguments stay raw tokens here, unlike declarations, which hold parsed expressions.
 /// </summary>
 public sealed record CommandStatement(

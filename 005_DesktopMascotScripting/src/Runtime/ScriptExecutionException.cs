@@ -7,5 +7,11 @@ namespace DesktopMascot.Scripting.Runtime;
 /// </summary>
 public sealed class ScriptExecutionException : Exception
 {
+    public ScriptExecutionException(string message, SourcePosition position, Exception? innerException = null)
+        : base(message, innerException)
+    {
+        Position = position;
+    }
+
     public SourcePosition Position { get; }
 }

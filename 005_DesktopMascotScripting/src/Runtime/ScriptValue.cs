@@ -3,6 +3,12 @@ using System.Globalization;
 namespace DesktopMascot.Scripting.Runtime;
 
 /// <summary>
+/// Numbered from 1 so that the default ScriptValue carries no valid kind; the numbers are stored
+/// with saved globals.
+/// </summary>
+public enum ScriptValueKind { Integer = 1, String = 2, Boolean = 3 }
+
+/// <summary>
 /// Holds one integer, string or boolean tagged by Kind; the private constructor keeps the tag and
 /// the boxed type in step, so the casts below never fail for a built value.
 /// </summary>

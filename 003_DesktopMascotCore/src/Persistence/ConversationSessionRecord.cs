@@ -1,0 +1,8 @@
+namespace DesktopMascot.Core.Persistence;
+
+public sealed record ConversationSessionRecord(
+    Guid Id,
+    Guid CharacterId,
+    DateTimeOffset StartedAt,
+    DateTimeOffset? EndedAt = null,
+    DateTimeOffset? DeletedAt = null);
