@@ -1,3 +1,4 @@
+using DesktopMascot.Scripting.Hosting;
 using DesktopMascot.Scripting.Parsing;
 
 namespace DesktopMascot.Scripting.Runtime;
@@ -182,6 +183,11 @@ public sealed class Interpreter
             }
             catch (ScriptExecutionException)
             {
+                throw;
+            }
+            catch (ScriptOpenRequest)
+            {
+                // open() leaves the script for the host, which switches to the target.
                 throw;
             }
             catch (Exception exception)
