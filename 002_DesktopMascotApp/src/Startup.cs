@@ -77,7 +77,7 @@ public static class Startup
             var apiKey = provider.GetRequiredService<SecretStore>().Get("openai");
             return string.IsNullOrWhiteSpace(apiKey)
                 ? new UnavailableEmbedder("openai", settings.Ai.EmbeddingModelId, 1536)
-                : new OpenAIEmbedder(apiKey, settings.Ai.EmbeddingModelId, 1536);
+                : new OpenAIEmbedder(apiKey, settings.Ai.EmbeddingModelId, 1536, OpenAiEndpoint(settings));
         });
         services.AddSingleton<VectorIndex>();
         services.AddSingleton<DesktopMascot.Data.Repositories.FtsIndex>();
@@ -111,7 +111,7 @@ public static class Startup
             // Layering order: tool calls wrap the resilient client, which wraps the raw client, so
             // each tool round trip passes through the resilience layer.
             return new ToolCallingChatClient(
-                new ResilientChatClient(new OpenAIChatClient(apiKey, descriptors)),
+                new ResilientChatClient(new OpenAIChatClient(apiKey, descriptors, OpenAiEndpoint(settings))),
                 provider.GetRequiredService<ToolCatalog>(),
                 provider.GetRequiredService<ToolDispatcher>(),
                 settings.Ai.MaxToolIterations);
@@ -137,6 +137,7 @@ public static class Startup
         // The plugin host receives the permission service's Create method as a factory rather than
         // a finished object.
         services.AddSingleton(provider => new PluginHost(provider.GetRequiredService<PluginPermissionService>().Create));
+        services.AddSingleton<IMascotTool, SetExpressionTool>();
         services.AddSingleton<ToolCatalog>();
         services.AddSingleton<IToolConfirmation, WpfToolConfirmation>();
         services.AddSingleton<ToolDispatcher>();
@@ -145,4 +146,8 @@ public static class Startup
         services.AddSingleton<CrashHandler>();
         services.AddSingleton<FileTypeRegistrar>();
     }
+
+    /// <summary>The "openai" provider's endpoint from the settings; null is the service's own address.</summary>
+    private static Uri? OpenAiEndpoint(AppSettings settings)
+        => settings.Providers.Single(x => x.Id == "openai").Endpoint is { } endpoint ? new Uri(endpoint) : null;
 }

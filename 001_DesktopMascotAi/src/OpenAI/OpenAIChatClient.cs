@@ -11,12 +11,12 @@ public sealed class OpenAIChatClient : IChatClient
 {
     private readonly OpenAIClient _client;
 
-    public OpenAIChatClient(string apiKey, IReadOnlyList<ModelDescriptor> availableModels)
+    public OpenAIChatClient(string apiKey, IReadOnlyList<ModelDescriptor> availableModels, Uri? endpoint = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(apiKey);
         // Retries are disabled: a failed request surfaces at once to the caller, and a streamed
         // reply is never replayed after deltas were already yielded.
-        _client = new OpenAIClient(new System.ClientModel.ApiKeyCredential(apiKey), new OpenAIClientOptions { RetryPolicy = new System.ClientModel.Primitives.ClientRetryPolicy(0) });
+        _client = new OpenAIClient(new System.ClientModel.ApiKeyCredential(apiKey), new OpenAIClientOptions { RetryPolicy = new System.ClientModel.Primitives.ClientRetryPolicy(0), Endpoint = endpoint });
         AvailableModels = availableModels ?? throw new ArgumentNullException(nameof(availableModels));
     }
 

@@ -7,14 +7,14 @@ namespace DesktopMascot.Ai.OpenAI;
 public sealed class OpenAIEmbedder : IEmbedder
 {
     private readonly EmbeddingClient _client;
-    public OpenAIEmbedder(string apiKey, string modelId, int dimension)
+    public OpenAIEmbedder(string apiKey, string modelId, int dimension, Uri? endpoint = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(apiKey);
         ModelId = modelId;
         // Dimension is stored as given; it is not passed to the service, so returned vectors keep
         // the model's own length.
         Dimension = dimension;
-        var api = new OpenAIClient(new System.ClientModel.ApiKeyCredential(apiKey), new OpenAIClientOptions { RetryPolicy = new System.ClientModel.Primitives.ClientRetryPolicy(0) });
+        var api = new OpenAIClient(new System.ClientModel.ApiKeyCredential(apiKey), new OpenAIClientOptions { RetryPolicy = new System.ClientModel.Primitives.ClientRetryPolicy(0), Endpoint = endpoint });
         _client = api.GetEmbeddingClient(modelId);
     }
     public string ProviderId => "openai";

@@ -48,18 +48,23 @@ public sealed class ResilientChatClient : IChatClient
         while (true)
         {
             ChatDelta current;
+            var move = stream.MoveNextAsync().AsTask();
             try
             {
                 using var idle = CancellationTokenSource.CreateLinkedTokenSource(overall.Token);
                 idle.CancelAfter(IdleTimeout);
                 // Each MoveNext gets its own idle timer linked to the overall token, so the stall
                 // limit restarts after every delta rather than running for the whole stream.
-                if (!await stream.MoveNextAsync().AsTask().WaitAsync(idle.Token))
+                if (!await move.WaitAsync(idle.Token))
                     yield break;
                 current = stream.Current;
             }
             catch (OperationCanceledException) when (!overall.IsCancellationRequested)
             {
+                // The stalled MoveNext must end before the enumerator is disposed; disposing it
+                // mid-move throws NotSupportedException instead of this error.
+                overall.Cancel();
+                try { await move; } catch (OperationCanceledException) { }
                 throw new ChatClientException(ProviderId, "AI の応答が一定時間止まったため、処理を中断しました。", isTransient: true);
             }
             catch (TimeoutException ex)

@@ -34,7 +34,11 @@ public sealed record PluginSettings
     public IReadOnlyDictionary<string, string> GrantedPermissions { get; init; } = new Dictionary<string, string>();
 }
 
-public sealed record ProviderSettings(string Id, IReadOnlyList<ModelSettings> Models);
+/// <summary>
+/// Endpoint is the API base address, for example "http://127.0.0.1:5199/v1"; null means the
+/// provider's own service.
+/// </summary>
+public sealed record ProviderSettings(string Id, IReadOnlyList<ModelSettings> Models, string? Endpoint = null);
 
 public sealed record ModelSettings(
     string Id,
