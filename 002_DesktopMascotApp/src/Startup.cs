@@ -4,7 +4,6 @@ using DesktopMascot.App.Services;
 using DesktopMascot.App.ViewModels;
 using DesktopMascot.App.Views;
 using DesktopMascot.Core.Ai;
-using DesktopMascot.Core.Dictionaries;
 using DesktopMascot.Core.Domain;
 using DesktopMascot.Core.Persistence;
 using DesktopMascot.Core.Settings;

@@ -19,6 +19,7 @@ using DesktopMascot.Scripting.Lexing;
 using DesktopMascot.Scripting.Parsing;
 using DesktopMascot.Scripting.Runtime;
 using Microsoft.Extensions.DependencyInjection;
+using Expression = DesktopMascot.Core.Domain.Expression;
 
 namespace DesktopMascot.App.Services;
 

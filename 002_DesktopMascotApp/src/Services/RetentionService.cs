@@ -26,7 +26,7 @@ public sealed class RetentionService
         var rawMessages = (await db.Messages.ToListAsync(cancellationToken)).Where(x => !_settings.Privacy.StoreRawResponses || x.CreatedAt < rawCutoff).ToList();
         foreach (var message in rawMessages) message.Content = "";
 
-        var trashCutoff = DateTimeOffset.UtcNow.AddDays(-Math.Max(0, _settings.Retention.TrashRetentionDays));
+        var trashCutoff = DateTimeOffset.UtcNow.AddDays(-Math.Max(0, _settings.Privacy.TrashRetentionDays));
         // A null DeletedAt never satisfies <=, so only trashed rows older than the cutoff are
         // deleted. Filtering happens client-side after loading every row.
         var sessionIds = (await db.Sessions.ToListAsync(cancellationToken)).Where(x => x.DeletedAt <= trashCutoff).Select(x => x.Id).ToArray();

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using DesktopMascot.App.Views;
 using DesktopMascot.Core.Domain;
+using Expression = DesktopMascot.Core.Domain.Expression;
 
 namespace DesktopMascot.App.ViewModels;
 
@@ -17,7 +18,7 @@ public sealed class StreamingBalloonSink(BalloonWindow balloon, CharacterState s
     {
         _text = "";
         state.SetBusy(true, ChangeSource.Ai);
-        state.SetExpression(Expression.Thinking, ChangeSource.Ai);
+        state.SetExpression(Expression.Think, ChangeSource.Ai);
         Update();
     }
     public void Append(string text)
@@ -28,7 +29,7 @@ public sealed class StreamingBalloonSink(BalloonWindow balloon, CharacterState s
     public void Complete()
     {
         state.SetBusy(false, ChangeSource.Ai);
-        state.SetExpression(Expression.Normal, ChangeSource.Ai);
+        state.SetExpression(Expression.Default, ChangeSource.Ai);
         Update();
     }
     /// <summary>
@@ -37,7 +38,7 @@ public sealed class StreamingBalloonSink(BalloonWindow balloon, CharacterState s
     public void Cancel()
     {
         state.SetBusy(false, ChangeSource.Ai);
-        state.SetExpression(Expression.Normal, ChangeSource.Ai);
+        state.SetExpression(Expression.Default, ChangeSource.Ai);
     }
     public void Fail(string message, Expression expression)
     {
