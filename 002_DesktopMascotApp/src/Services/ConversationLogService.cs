@@ -30,9 +30,10 @@ public sealed class ConversationLogService(IDbContextFactory<MascotDbContext> co
                     db.Messages.Any(m => m.TurnId == t.Id && EF.Functions.Like(m.Content, pattern))));
         }
 
-        var sessions = await q.OrderByDescending(x => x.StartedAt)
+        // SQLite cannot order DateTimeOffset, so the sessions are ordered after loading.
+        var sessions = (await q.ToListAsync(cancellationToken)).OrderByDescending(x => x.StartedAt)
             .Select(x => new LogSessionItem(x.Id, x.StartedAt, x.Title ?? x.StartedAt.ToString("yyyy/MM/dd HH:mm")))
-            .ToListAsync(cancellationToken);
+            .ToList();
         return sessions;
     }
 

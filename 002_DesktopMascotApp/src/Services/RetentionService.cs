@@ -25,6 +25,9 @@ public sealed class RetentionService
         // treated as 0.
         var rawMessages = (await db.Messages.ToListAsync(cancellationToken)).Where(x => !_settings.Privacy.StoreRawResponses || x.CreatedAt < rawCutoff).ToList();
         foreach (var message in rawMessages) message.Content = "";
+        // Saved before the deletes below: their cascades remove messages, and saving a blanked
+        // message that is gone would fail.
+        await db.SaveChangesAsync(cancellationToken);
 
         var trashCutoff = DateTimeOffset.UtcNow.AddDays(-Math.Max(0, _settings.Privacy.TrashRetentionDays));
         // A null DeletedAt never satisfies <=, so only trashed rows older than the cutoff are
@@ -37,8 +40,5 @@ public sealed class RetentionService
         if (turnIds.Length > 0) await db.Turns.Where(x => turnIds.Contains(x.Id)).ExecuteDeleteAsync(cancellationToken);
         var factIds = (await db.MemoryFacts.ToListAsync(cancellationToken)).Where(x => x.DeletedAt <= trashCutoff).Select(x => x.Id).ToArray();
         if (factIds.Length > 0) await db.MemoryFacts.Where(x => factIds.Contains(x.Id)).ExecuteDeleteAsync(cancellationToken);
-        // This only persists the blanked message contents; the deletes above are already
-        // committed.
-        await db.SaveChangesAsync(cancellationToken);
     }
 }
