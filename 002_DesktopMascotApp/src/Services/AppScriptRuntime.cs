@@ -62,6 +62,7 @@ public sealed class AppScriptRuntime : IScriptRuntime, IScriptEnvironment, IScri
     private readonly List<BalloonTextRun> _runs = [];
     private Color _color = Colors.Black;
     private bool _bold;
+    private bool _showAuto = true;
     public AppScriptRuntime(string scriptPath, ScriptHost scripts, MascotWindow mascot, BalloonWindow balloon, ChatWindow chat, CharacterState state, EffectRunner effects, IChatClient chatClient, MemoryService memory, IServiceScopeFactory scopes, AppSettings settings, UserCallNameState userCallName, ScriptScope scriptScope, PluginHost plugins)
     {
         _scriptPath = scriptPath;
@@ -132,25 +133,34 @@ public sealed class AppScriptRuntime : IScriptRuntime, IScriptEnvironment, IScri
         // The button label is the ninth argument, so fewer than nine arguments throws. The click
         // handler gets CancellationToken.None because it runs after this call has returned and its
         // token may be gone.
-        _runs.Add(new BalloonTextRun { Text = args[8].AsString() + "\n", Color = _color, FontSize = FontSize, LinkAction = id, ClickAction = async () => await action(CancellationToken.None) });
+        _runs.Add(new BalloonTextRun { Text = args[8].AsString() + "\n", Color = _color, FontSize = FontSize, LinkAction = id, ClickAction = () => RunClickAsync(action) });
         await ShowRunsAsync();
     }
     public async Task DeclareLinkAsync(ScriptValue text, Func<CancellationToken, Task<ScriptValue>> action, CancellationToken ct)
     {
         var id = Guid.NewGuid().ToString("N");
-        _runs.Add(new BalloonTextRun { Text = text.AsString() + "\n", Color = _color, FontSize = FontSize, LinkAction = id, ClickAction = async () => await action(CancellationToken.None) });
+        _runs.Add(new BalloonTextRun { Text = text.AsString() + "\n", Color = _color, FontSize = FontSize, LinkAction = id, ClickAction = () => RunClickAsync(action) });
         await ShowRunsAsync();
+    }
+    /// <summary>
+    /// An open() in the action replaces the running script through the host, resolved against
+    /// this script's folder as open() from the script itself is.
+    /// </summary>
+    private async Task RunClickAsync(Func<CancellationToken, Task<ScriptValue>> action)
+    {
+        try { await action(CancellationToken.None); }
+        catch (ScriptOpenRequest request) { await _scripts.RunAsync(Path.Combine(Path.GetDirectoryName(_scriptPath)!, request.Path)); }
     }
     public async Task ClearAsync(string? name, CancellationToken ct)
     {
         _runs.Clear();
         // ShowContent with the emptied list runs on the balloon's dispatcher before hiding; the
         // balloon is hidden only for null or "balloon".
-        await _balloon.Dispatcher.InvokeAsync(() => { _balloon.ShowContent(_runs); if (name is null or "balloon") _balloon.Hide(); });
+        await _balloon.Dispatcher.InvokeAsync(() => { _balloon.ShowContent(_runs, _showAuto); if (name is null or "balloon") _balloon.Hide(); });
     }
     public async Task ShowAsync(string? name, CancellationToken ct) => await DispatchAsync(() => { if (name is null or "tokino") _mascot.Show(); if (name is null or "balloon") _balloon.Show(); });
     public async Task HideAsync(string? name, CancellationToken ct) => await DispatchAsync(() => { if (name is null or "tokino") _mascot.Hide(); if (name is null or "balloon") _balloon.Hide(); });
-    public Task SetShowAutoAsync(bool enabled, CancellationToken ct) => Task.CompletedTask;
+    public Task SetShowAutoAsync(bool enabled, CancellationToken ct) { _showAuto = enabled; return Task.CompletedTask; }
     /// <summary>
     /// Any name other than "balloon" reports the mascot window's bounds.
     /// </summary>
@@ -270,7 +280,7 @@ public sealed class AppScriptRuntime : IScriptRuntime, IScriptEnvironment, IScri
         var tokens = new Lexer().Lex("#=" + text).Lines[0].Tokens;
         return await new Interpreter(this, _scriptScope).EvaluateAsync(new Parser().ParseExpression(tokens), ct);
     }
-    private async Task ShowRunsAsync() => await _balloon.Dispatcher.InvokeAsync(() => _balloon.ShowContent(_runs));
+    private async Task ShowRunsAsync() => await _balloon.Dispatcher.InvokeAsync(() => _balloon.ShowContent(_runs, _showAuto));
     private async Task DispatchAsync(Action action) => await Application.Current.Dispatcher.InvokeAsync(action);
     public void Dispose() => GC.SuppressFinalize(this);
 }

@@ -56,7 +56,8 @@ public partial class BalloonWindow : Window
         FollowMascot();
     }
 
-    public void ShowContent(IEnumerable<BalloonTextRun> runs)
+    /// <summary>With show false the content changes without showing a hidden balloon.</summary>
+    public void ShowContent(IEnumerable<BalloonTextRun> runs, bool show = true)
     {
         var document = new FlowDocument { PagePadding = new Thickness(0) };
         var paragraph = new Paragraph { Margin = new Thickness(0) };
@@ -93,7 +94,7 @@ public partial class BalloonWindow : Window
         }
         document.Blocks.Add(paragraph);
         Viewer.Document = document;
-        if (!IsVisible)
+        if (show && !IsVisible)
         {
             Show();
         }

@@ -27,10 +27,11 @@ public sealed class ScriptHost
 
     public async Task RunAsync(string path, CancellationToken cancellationToken = default)
     {
+        // The run that holds the gate is cancelled first, so this one starts at once.
+        Cancel();
         await _gate.WaitAsync(cancellationToken);
         try
         {
-            _current?.Cancel();
             _current?.Dispose();
             // Linked, so either the caller's token or Cancel() stops the run.
             _current = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);

@@ -11,6 +11,7 @@ public sealed class Interpreter
 {
     private readonly IScriptRuntime _runtime;
     private readonly ScriptScope _scope;
+    private readonly HashSet<string> _declared = new(StringComparer.Ordinal);
 
     public Interpreter(IScriptRuntime runtime, ScriptScope? scriptScope = null)
     {
@@ -41,6 +42,13 @@ public sealed class Interpreter
                     case VariableDeclaration declaration:
                         foreach (var variable in declaration.Variables)
                         {
+                            // A name already held (loaded, or left by an earlier run or another
+                            // file) keeps its value; a second declaration in this run still throws.
+                            if (_declared.Add(variable.Name) && _scope.Contains(variable.Name))
+                            {
+                                continue;
+                            }
+
                             // Without an initializer the variable gets the default of the declared
                             // kind; an initializer is converted to that kind.
                             var value = variable.Initializer is null

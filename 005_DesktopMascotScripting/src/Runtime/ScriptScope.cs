@@ -69,8 +69,8 @@ public sealed class ScriptScope
         {
             var kind = (ScriptValueKind)record.ValueType;
             // Loaded values overwrite or add entries without Declare, so they are never temporary
-            // and a later declaration of the same name throws. An unknown kind or unparsable text
-            // throws.
+            // and a later declaration of the same name keeps the loaded value. An unknown kind or
+            // unparsable text throws.
             _values[record.Name] = kind switch
             {
                 ScriptValueKind.Integer => ScriptValue.From(long.Parse(record.ValueText, CultureInfo.InvariantCulture)),

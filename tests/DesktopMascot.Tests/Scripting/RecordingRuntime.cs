@@ -96,7 +96,12 @@ public sealed class RecordingRuntime : IScriptRuntime, IScriptEnvironment, IScri
     }
 
     public Task WaitForEffectsAsync(CancellationToken cancellationToken) => Record("waitEffects", []);
-    public Task WaitForInputAsync(bool objectClick, int? timeoutMs, CancellationToken cancellationToken) => Record(objectClick ? "waitClick" : "waitLink", [timeoutMs?.ToString()]);
+    /// <summary>Input comes at once, or not before a given timeout ends the wait.</summary>
+    public async Task WaitForInputAsync(bool objectClick, int? timeoutMs, CancellationToken cancellationToken)
+    {
+        await Record(objectClick ? "waitClick" : "waitLink", [timeoutMs?.ToString()]);
+        await Task.Delay(timeoutMs ?? 0, cancellationToken);
+    }
     public Task SetInteractiveAsync(bool enabled, CancellationToken cancellationToken) => Record("interactive", [enabled.ToString()]);
     public Task ExitAsync(CancellationToken cancellationToken) => Record("exit", []);
 

@@ -133,6 +133,41 @@ public sealed class ScriptHostTests : IDisposable
     }
 
     [Fact]
+    public async Task SavingWhileTheScriptWaitsForInputCancelsItAndRunsTheNewText()
+    {
+        var path = Write("waiting.mct", "one\n#waitClick(60000)\nlate\n");
+        var host = CreateHost();
+        using var watcher = new ScriptWatcher(host);
+        watcher.Watch(path);
+        var first = host.RunAsync(path);
+        for (var i = 0; i < 100 && !Output.Contains("one"); i++) await Task.Delay(20);
+
+        Write("waiting.mct", "two\n");
+        for (var i = 0; i < 100 && !Output.Contains("two"); i++) await Task.Delay(50);
+
+        Assert.Equal("one\ntwo\n", Output);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+    }
+
+    [Fact]
+    public async Task ADeclaringScriptCountsOnAcrossRunsAndSavedGlobals()
+    {
+        using var database = await TestDatabase.CreateAsync();
+        var path = Write("counter.mct", "#int visits = 0\n#visits += 1\n#= visits\n");
+        var scope = new ScriptScope(new ScriptGlobalRepository(database));
+        var host = CreateHost(scope);
+        await host.RunAsync(path);
+        await host.RunAsync(path);
+        await scope.SaveAsync();
+
+        var loaded = new ScriptScope(new ScriptGlobalRepository(database));
+        await loaded.LoadAsync();
+        await CreateHost(loaded).RunAsync(path);
+
+        Assert.Equal("123", Output);
+    }
+
+    [Fact]
     public async Task GlobalsAreSavedAndLoadedWithoutTemporaryOnes()
     {
         using var database = await TestDatabase.CreateAsync();
