@@ -108,12 +108,14 @@ public static class Startup
                 .Select(x => new ModelDescriptor(x.Id, x.DisplayName, x.ContextWindow, x.MaxOutput, x.Streaming, x.ToolUse, x.StructuredOutput))
                 .ToArray();
             // Layering order: tool calls wrap the resilient client, which wraps the raw client, so
-            // each tool round trip passes through the resilience layer.
-            return new ToolCallingChatClient(
-                new ResilientChatClient(new OpenAIChatClient(apiKey, descriptors, OpenAiEndpoint(settings))),
+            // each tool round trip passes through the resilience layer. With tool use off the
+            // model is offered no tools.
+            var resilient = new ResilientChatClient(new OpenAIChatClient(apiKey, descriptors, OpenAiEndpoint(settings)));
+            return settings.Ai.EnableToolUse ? new ToolCallingChatClient(
+                resilient,
                 provider.GetRequiredService<ToolCatalog>(),
                 provider.GetRequiredService<ToolDispatcher>(),
-                settings.Ai.MaxToolIterations);
+                settings.Ai.MaxToolIterations) : resilient;
         });
         services.AddDbContext<MascotDbContext>(options => options.UseSqlite("Data Source=" + paths.DatabaseFile));
         // Both a scoped context and a factory are registered so scoped repositories and singletons

@@ -1,6 +1,9 @@
 using System.ClientModel;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using DesktopMascot.Ai.OpenAI;
 using DesktopMascot.Ai.Prompting;
 using DesktopMascot.Ai.Resilience;
 using DesktopMascot.Ai.Streaming;
@@ -39,6 +42,21 @@ public class ChatRuleTests
             await Assert.ThrowsAsync<ChatClientException>(() => new ResilientChatClient(rejected).CompleteAsync(Request, default));
             Assert.Equal(1, rejected.Calls);
         }
+    }
+
+    [Fact]
+    public async Task NetworkFailureFromTheOpenAiClientShowsTheNetworkMessageAndIsRetried()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closed = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/v1");
+        listener.Stop();
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => new OpenAIChatClient("sk-test", [], closed).CompleteAsync(Request, default));
+
+        Assert.Equal(new ChatErrorPresentation("インターネットにつながらないみたい…", Expression.Sweat), new ChatErrorPresenter().Present(error, "id"));
+        var flaky = new ScriptedClient(call => call == 1 ? throw error : Done);
+        Assert.Equal(Done, await new ResilientChatClient(flaky).CompleteAsync(Request, default));
+        Assert.Equal(2, flaky.Calls);
     }
 
     [Fact]

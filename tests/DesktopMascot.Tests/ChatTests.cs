@@ -1,5 +1,6 @@
 using DesktopMascot.Ai.Conversation;
 using DesktopMascot.Ai.Memory;
+using DesktopMascot.Ai.Prompting;
 using DesktopMascot.Ai.Resilience;
 using DesktopMascot.Ai.Streaming;
 using DesktopMascot.Ai.Tools;
@@ -85,6 +86,16 @@ public class ChatTests(StubFixture stub) : IClassFixture<StubFixture>
         Assert.Equal(2, (await memories.GetActiveAsync(BuiltInCharacters.TokinoId)).Count);
         Assert.Equal("ユーザ: 私は猫が好き。毎朝コーヒーを飲む\nマスコット: いいですね"[..20], summary.Title);
         Assert.Equal(summary.Title, (await db.Sessions.AsNoTracking().SingleAsync()).Title);
+
+        await conversations.EndSessionAsync(session.Id);
+        var prompt = new PromptBuilder().BuildSystemPrompt(new PromptContext
+        {
+            CharacterDisplayName = "ときの",
+            Persona = "",
+            Now = DateTimeOffset.Now,
+            SessionSummaries = await conversations.GetRecentSummariesAsync(BuiltInCharacters.TokinoId, 3),
+        });
+        Assert.Contains($"# 前回までの会話の要約{Environment.NewLine}- {summary.Title}: {summary.Summary}", prompt);
     }
 
     [Fact]

@@ -60,6 +60,22 @@ public class ConversationRepositoryTests
     }
 
     [Fact]
+    public async Task RecentSummariesAreTheLatestEndedOnesNewestFirst()
+    {
+        using var database = await TestDatabase.CreateAsync();
+        await using var db = database.CreateDbContext();
+        var repository = new ConversationRepository(db);
+        foreach (var (title, end) in new[] { ("一", true), ("二", true), ("三", true), ("四", true), ("続く", false), ("未要約", true) })
+        {
+            var session = await repository.StartSessionAsync(BuiltInCharacters.TokinoId);
+            if (title != "未要約") await repository.UpdateSummaryAsync(session.Id, title, title + "の話");
+            if (end) await repository.EndSessionAsync(session.Id);
+        }
+
+        Assert.Equal(["四: 四の話", "三: 三の話", "二: 二の話"], await repository.GetRecentSummariesAsync(BuiltInCharacters.TokinoId, 3));
+    }
+
+    [Fact]
     public async Task PurgeRemovesOnlyWhatWasDeletedLongEnoughAgo()
     {
         using var database = await TestDatabase.CreateAsync();

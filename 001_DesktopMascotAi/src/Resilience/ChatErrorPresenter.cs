@@ -33,7 +33,8 @@ public sealed class ChatErrorPresenter
             return new("API キーが正しくないようです", Expression.Sweat, OpenSettings: true);
         if (exception is ClientResultException { Status: 429 })
             return new("少し混み合っています。しばらくしてからもう一度試します", Expression.Think);
-        if (exception is HttpRequestException)
+        // The OpenAI client wraps a network failure in ClientResultException.
+        if (exception is HttpRequestException or ClientResultException { InnerException: HttpRequestException })
             return new("インターネットにつながらないみたい…", Expression.Sweat);
 
         // Anything unmatched falls through here, showing the log ID for support lookup.

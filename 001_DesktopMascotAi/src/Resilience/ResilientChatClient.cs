@@ -125,7 +125,7 @@ public sealed class ResilientChatClient : IChatClient
         {
             ChatClientException { IsTransient: true } or ChatClientException { StatusCode: 408 or 409 or 429 or >= 500 } => true,
             ClientResultException { Status: 408 or 409 or 429 or >= 500 } => true,
-            HttpRequestException => true,
+            HttpRequestException or ClientResultException { InnerException: HttpRequestException } => true,
             TimeoutException => true,
             _ => false
         };

@@ -5,6 +5,7 @@ using DesktopMascot.Ai.Prompting;
 using DesktopMascot.Ai.Conversation;
 using DesktopMascot.Ai.Resilience;
 using DesktopMascot.App.Services;
+using DesktopMascot.App.Views;
 using DesktopMascot.Core.Ai;
 using DesktopMascot.Core.Persistence;
 using DesktopMascot.Core.Settings;
@@ -25,6 +26,7 @@ public sealed class ChatViewModel : INotifyPropertyChanged
     private readonly MemoryService _memory;
     private readonly UserCallNameState _userCallName;
     private readonly IServiceScopeFactory _scopeFactory;
+    private readonly SettingsWindow _settingsWindow;
     private CancellationTokenSource? _requestCancellation;
     private Guid? _sessionId;
     private string _input = "";
@@ -33,9 +35,9 @@ public sealed class ChatViewModel : INotifyPropertyChanged
 
     public ChatViewModel(IChatClient client, PromptBuilder prompts, AppSettings settings,
         StreamingBalloonSink balloon, UsageTracker usageTracker, ChatErrorPresenter errorPresenter,
-        MemoryService memory, UserCallNameState userCallName, IServiceScopeFactory scopeFactory)
+        MemoryService memory, UserCallNameState userCallName, IServiceScopeFactory scopeFactory, SettingsWindow settingsWindow)
     {
-        _client = client; _prompts = prompts; _settings = settings; _balloon = balloon; _usageTracker = usageTracker; _errorPresenter = errorPresenter; _memory = memory; _userCallName = userCallName; _scopeFactory = scopeFactory;
+        _client = client; _prompts = prompts; _settings = settings; _balloon = balloon; _usageTracker = usageTracker; _errorPresenter = errorPresenter; _memory = memory; _userCallName = userCallName; _scopeFactory = scopeFactory; _settingsWindow = settingsWindow;
         Messages = [];
     }
     public ObservableCollection<ChatDisplayMessage> Messages { get; }
@@ -53,14 +55,18 @@ public sealed class ChatViewModel : INotifyPropertyChanged
         Input = "";
         Messages.Add(new ChatDisplayMessage("あなた", text));
         // History is rebuilt from the displayed messages, so it already ends with the new user
-        // turn; any speaker other than "あなた" is sent as an assistant turn.
-        var history = Messages.Select(x => new ChatMessage(x.Speaker == "あなた" ? MessageRole.User : MessageRole.Assistant, x.Text)).ToArray();
+        // turn; any speaker other than "あなた" is sent as an assistant turn. Only the last
+        // HistoryTurns turns go, the new one counted, so 2n - 1 messages (at least the new one).
+        var history = Messages.TakeLast(Math.Max(1, _settings.Ai.HistoryTurns * 2 - 1)).Select(x => new ChatMessage(x.Speaker == "あなた" ? MessageRole.User : MessageRole.Assistant, x.Text)).ToArray();
         _requestCancellation = new();
         IsStreaming = true;
         var response = "";
         _balloon.Begin();
         try
         {
+            // The scope lives for the whole send, including the periodic memory tasks, so scoped
+            // services such as the repository stay valid until those finish.
+            await using var scope = _scopeFactory.CreateAsyncScope();
             var memories = await _memory.RecallAsync(_settings.Character.ActiveCharacterId, text, _settings.Memory.RecallLimit, _settings.Memory.RecallTokenBudget, _requestCancellation.Token);
             var request = _prompts.BuildRequest(_settings.Ai.ActiveModelId, new PromptContext
             {
@@ -68,11 +74,9 @@ public sealed class ChatViewModel : INotifyPropertyChanged
                 Persona = $"15歳の少女・白黒刻乃です。一人称は「ときのちゃん」。ユーザーを父のように慕う甘えたがりで、ユーザーをとても大切にし、親しみ深い日本語で優しく甘やかします。ユーザーへの呼びかけには「{_userCallName.Value}」を使ってください。年齢相応で健全な会話をしてください。",
                 Now = DateTimeOffset.Now,
                 PinnedFacts = [.. memories.Where(x => x.Pinned).Select(x => x.Content)],
-                RecalledFacts = [.. memories.Where(x => !x.Pinned).Select(x => x.Content)]
+                RecalledFacts = [.. memories.Where(x => !x.Pinned).Select(x => x.Content)],
+                SessionSummaries = await scope.ServiceProvider.GetRequiredService<IConversationRepository>().GetRecentSummariesAsync(_settings.Character.ActiveCharacterId, 3, _requestCancellation.Token)
             }, history, _settings.Ai.MaxOutputTokens, ParseEffort(_settings.Ai.Effort));
-            // The scope lives for the whole send, including the periodic memory tasks, so scoped
-            // services such as the repository stay valid until those finish.
-            await using var scope = _scopeFactory.CreateAsyncScope();
             var conversation = scope.ServiceProvider.GetRequiredService<ConversationService>();
             // The session is created lazily on the first send and reused for later sends until
             // EndSessionAsync clears it.
@@ -106,6 +110,7 @@ public sealed class ChatViewModel : INotifyPropertyChanged
             Log.Error(ex, "チャット要求に失敗しました。ログID: {LogId}", logId);
             var presentation = _errorPresenter.Present(ex, logId);
             _balloon.Fail(presentation.Message, presentation.Expression);
+            if (presentation.OpenSettings) { _settingsWindow.Show(); _settingsWindow.Activate(); }
         }
         finally
         {

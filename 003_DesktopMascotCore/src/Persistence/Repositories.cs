@@ -30,6 +30,12 @@ public interface IConversationRepository
     /// </summary>
     Task UpdateSummaryAsync(Guid sessionId, string title, string summary, CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// "Title: summary" of the character's latest <paramref name="count"/> ended, summarized
+    /// sessions, newest first.
+    /// </summary>
+    Task<IReadOnlyList<string>> GetRecentSummariesAsync(Guid characterId, int count, CancellationToken cancellationToken = default);
+
     /// <summary>Soft-delete.</summary>
     Task SoftDeleteTurnAsync(Guid turnId, CancellationToken cancellationToken = default);
     /// <summary>

@@ -111,6 +111,18 @@ public sealed class ConversationRepository : IConversationRepository
         await _db.SaveChangesAsync(ct);
     }
 
+    public async Task<IReadOnlyList<string>> GetRecentSummariesAsync(Guid characterId, int count, CancellationToken ct = default)
+    {
+        // SQLite cannot order DateTimeOffset, so the sessions are ordered after loading.
+        return (await _db.Sessions
+            .Where(x => x.CharacterId == characterId && x.EndedAt != null && x.DeletedAt == null && x.Summary != null)
+            .ToListAsync(ct))
+            .OrderByDescending(x => x.EndedAt)
+            .Take(count)
+            .Select(x => $"{x.Title}: {x.Summary}")
+            .ToList();
+    }
+
     public async Task SoftDeleteTurnAsync(Guid id, CancellationToken ct = default)
     {
         var turn = await _db.Turns.SingleAsync(x => x.Id == id, ct);
