@@ -85,6 +85,8 @@ public class AppServiceTests
             var stored = await db.Sessions.SingleAsync(x => x.Id == older);
             stored.DeletedAt = DateTimeOffset.UtcNow.AddDays(-10);
             await db.SaveChangesAsync();
+            await new MemoryRepository(db, new FtsIndex(database)).AddAsync(new(Guid.NewGuid(), Tokino, "profile", "ユーザーは猫を飼っている", 0.9, 3, false,
+                DeletedAt: DateTimeOffset.UtcNow.AddDays(-10), Embedding: [1, 0, 0], EmbeddingModelId: "table"));
         }
         var settings = new AppSettings { Privacy = new PrivacySettings(StoreRawResponses: false, TrashRetentionDays: 7) };
 
@@ -94,6 +96,30 @@ public class AppServiceTests
         Assert.Equal([newer], await check.Sessions.Select(x => x.Id).ToListAsync());
         Assert.Equal(2, await check.Messages.CountAsync());
         Assert.All(await check.Messages.ToListAsync(), x => Assert.Equal("", x.Content));
+        Assert.Empty(await check.MemoryFacts.ToListAsync());
+        Assert.Empty(await check.Embeddings.ToListAsync());
+        Assert.Empty(await new FtsIndex(database).SearchAsync("猫を飼", 5));
+    }
+
+    [Fact]
+    public async Task LogsOlderThanTheAutoDeleteDaysAreRemovedOnlyWhenItIsSet()
+    {
+        using var database = await TestDatabase.CreateAsync();
+        var (older, newer) = await WriteSessionsAsync(database);
+        await using (var db = database.CreateDbContext())
+        {
+            var stored = await db.Sessions.SingleAsync(x => x.Id == older);
+            stored.StartedAt = DateTimeOffset.UtcNow.AddDays(-40);
+            await db.SaveChangesAsync();
+        }
+
+        await new RetentionService(database, new AppSettings()).RunAsync();
+        await using var check = database.CreateDbContext();
+        Assert.Equal(2, await check.Sessions.CountAsync());
+
+        await new RetentionService(database, new AppSettings { Privacy = new PrivacySettings(AutoDeleteLogsAfterDays: 30) }).RunAsync();
+        Assert.Equal([newer], await check.Sessions.Select(x => x.Id).ToListAsync());
+        Assert.Equal(["猫の名前は？", "ミケです"], await check.Messages.OrderBy(x => x.Seq).Select(x => x.Content).ToListAsync());
     }
 
     [Fact]
@@ -138,9 +164,10 @@ public class AppServiceTests
         {
             var repository = new MemoryRepository(db, new FtsIndex(database));
             await repository.AddAsync(new(Guid.NewGuid(), Tokino, "profile", "ユーザーは猫を飼っている", 0.9, 3, false));
-            await repository.AddAsync(new(Guid.NewGuid(), Tokino, "preference", "ユーザーは紅茶が好き", 0.9, 2, false));
+            await repository.AddAsync(new(Guid.NewGuid(), Tokino, "preference", "ユーザーは紅茶が好き", 0.9, 2, false, Embedding: [1, 0, 0], EmbeddingModelId: "table"));
         }
-        var memory = new MemoryManagementService(database, new FtsIndex(database));
+        var vectors = new VectorIndex(database, new TableEmbedder(new() { ["紅茶"] = [1, 0, 0], ["ユーザーはコーヒーが好き"] = [0, 1, 0], ["珈琲"] = [0, 1, 0] }));
+        var memory = new MemoryManagementService(database, new FtsIndex(database), vectors);
 
         var items = await memory.ListAsync(Tokino);
         Assert.Equal(["ユーザーは猫を飼っている", "ユーザーは紅茶が好き"], items.Select(x => x.Content));
@@ -152,6 +179,8 @@ public class AppServiceTests
         var after = Assert.Single(await memory.ListAsync(Tokino));
         Assert.Equal(("ユーザーはコーヒーが好き", true), (after.Content, after.Pinned));
         Assert.Equal([after.Id], await new FtsIndex(database).SearchAsync("コーヒー", 5));
+        Assert.Equal(new VectorSearchResult(after.Id, 1), Assert.Single(await vectors.SearchAsync(MemoryRepository.OwnerType, "珈琲", 5)));
+        Assert.Equal(0, Assert.Single(await vectors.SearchAsync(MemoryRepository.OwnerType, "紅茶", 5)).Score);
     }
 
     [Fact]

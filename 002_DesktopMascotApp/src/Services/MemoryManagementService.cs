@@ -16,7 +16,7 @@ public sealed class MemoryItem
 }
 
 /// <summary>The memory pane's list of a character's active facts, edits and deletion.</summary>
-public sealed class MemoryManagementService(IDbContextFactory<MascotDbContext> contexts, FtsIndex fts)
+public sealed class MemoryManagementService(IDbContextFactory<MascotDbContext> contexts, FtsIndex fts, VectorIndex vectors)
 {
     public async Task<IReadOnlyList<MemoryItem>> ListAsync(Guid characterId, CancellationToken cancellationToken = default)
     {
@@ -36,7 +36,13 @@ public sealed class MemoryManagementService(IDbContextFactory<MascotDbContext> c
         var contentChanged = fact.Content != item.Content;
         (fact.Kind, fact.Content, fact.Importance, fact.Pinned) = (item.Kind, item.Content, item.Importance, item.Pinned);
         await db.SaveChangesAsync(cancellationToken);
-        if (contentChanged) await fts.IndexAsync(fact.Id, fact.Content, cancellationToken);
+        if (!contentChanged) return;
+        await fts.IndexAsync(fact.Id, fact.Content, cancellationToken);
+        try { await vectors.IndexAsync(MemoryRepository.OwnerType, fact.Id, fact.Content, cancellationToken); }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            // No embedder (no API key, network down): the edit is saved all the same.
+        }
     }
 
     public async Task DeleteAsync(Guid id, CancellationToken cancellationToken = default)

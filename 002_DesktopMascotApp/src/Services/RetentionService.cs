@@ -32,7 +32,9 @@ public sealed class RetentionService
         var trashCutoff = DateTimeOffset.UtcNow.AddDays(-Math.Max(0, _settings.Privacy.TrashRetentionDays));
         // A null DeletedAt never satisfies <=, so only trashed rows older than the cutoff are
         // deleted. Filtering happens client-side after loading every row.
-        var sessionIds = (await db.Sessions.ToListAsync(cancellationToken)).Where(x => x.DeletedAt <= trashCutoff).Select(x => x.Id).ToArray();
+        // With AutoDeleteLogsAfterDays above 0, sessions started longer ago than that go too.
+        var logCutoff = DateTimeOffset.UtcNow.AddDays(-_settings.Privacy.AutoDeleteLogsAfterDays);
+        var sessionIds = (await db.Sessions.ToListAsync(cancellationToken)).Where(x => x.DeletedAt <= trashCutoff || (_settings.Privacy.AutoDeleteLogsAfterDays > 0 && x.StartedAt < logCutoff)).Select(x => x.Id).ToArray();
         // ExecuteDeleteAsync runs immediately in the database and bypasses the change tracker and
         // the SaveChangesAsync below.
         if (sessionIds.Length > 0) await db.Sessions.Where(x => sessionIds.Contains(x.Id)).ExecuteDeleteAsync(cancellationToken);

@@ -16,7 +16,8 @@ public partial class LogViewerWindow : Window
         InitializeComponent();
         _logs = logs;
         _exporter = exporter;
-        Loaded += async (_, _) => await ReloadAsync();
+        // Reloaded on every show, since the window only hides when closed.
+        IsVisibleChanged += async (_, e) => { if ((bool)e.NewValue) await ReloadAsync(); };
     }
 
     private async Task ReloadAsync()

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using DesktopMascot.App.Services;
 using DesktopMascot.Core.Settings;
 
@@ -18,8 +19,12 @@ public partial class MemoryPane : Window
         InitializeComponent();
         _memory = memory;
         _settings = settings;
-        Loaded += async (_, _) => await ReloadAsync();
+        // Reloaded on every show, since the window only hides when closed.
+        IsVisibleChanged += async (_, e) => { if ((bool)e.NewValue) await ReloadAsync(); };
     }
+
+    private void Facts_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+        => e.Column.IsReadOnly = e.PropertyName is nameof(MemoryItem.Id) or nameof(MemoryItem.CreatedAt);
 
     private async Task ReloadAsync()
     {

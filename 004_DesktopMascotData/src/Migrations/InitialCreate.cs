@@ -293,12 +293,14 @@ namespace DesktopMascot.Data.Migrations
 
             // Full-text tables use the trigram tokenizer, since Japanese has no spaces between words.
             // messages_fts mirrors messages.content through the triggers below; facts_fts is
-            // written by FtsIndex.
+            // written by FtsIndex, and a deleted fact's full-text row and vectors go through
+            // memory_facts_ad (fact_id holds the lower-case text of the id).
             migrationBuilder.Sql("CREATE VIRTUAL TABLE messages_fts USING fts5(content, content='messages', content_rowid='rowid', tokenize='trigram');");
             migrationBuilder.Sql("CREATE TRIGGER messages_fts_ai AFTER INSERT ON messages BEGIN INSERT INTO messages_fts(rowid, content) VALUES (new.rowid, new.content); END;");
             migrationBuilder.Sql("CREATE TRIGGER messages_fts_ad AFTER DELETE ON messages BEGIN INSERT INTO messages_fts(messages_fts, rowid, content) VALUES ('delete', old.rowid, old.content); END;");
             migrationBuilder.Sql("CREATE TRIGGER messages_fts_au AFTER UPDATE ON messages BEGIN INSERT INTO messages_fts(messages_fts, rowid, content) VALUES ('delete', old.rowid, old.content); INSERT INTO messages_fts(rowid, content) VALUES (new.rowid, new.content); END;");
             migrationBuilder.Sql("CREATE VIRTUAL TABLE facts_fts USING fts5(fact_id UNINDEXED, content, tokenize='trigram');");
+            migrationBuilder.Sql("CREATE TRIGGER memory_facts_ad AFTER DELETE ON memory_facts BEGIN DELETE FROM facts_fts WHERE fact_id = lower(old.id); DELETE FROM embeddings WHERE owner_type = 'memory_fact' AND owner_id = old.id; END;");
         }
 
         /// <inheritdoc />
@@ -307,6 +309,7 @@ namespace DesktopMascot.Data.Migrations
             // Triggers go first because they fire on writes to messages, and the full-text tables
             // are dropped before the tables they index. IF EXISTS lets the rollback run even when
             // these raw-SQL objects were never created.
+            migrationBuilder.Sql("DROP TRIGGER IF EXISTS memory_facts_ad;");
             migrationBuilder.Sql("DROP TRIGGER IF EXISTS messages_fts_ai; DROP TRIGGER IF EXISTS messages_fts_ad; DROP TRIGGER IF EXISTS messages_fts_au; DROP TABLE IF EXISTS messages_fts; DROP TABLE IF EXISTS facts_fts;");
 
             migrationBuilder.DropTable(
