@@ -38,7 +38,10 @@ public class AppServiceTests
         var (older, newer) = await WriteSessionsAsync(database);
         var logs = new ConversationLogService(database);
 
-        Assert.Equal([newer, older], (await logs.ListSessionsAsync()).Select(x => x.Id));
+        var listed = await logs.ListSessionsAsync();
+        Assert.Equal([newer, older], listed.Select(x => x.Id));
+        // An untitled session is labelled with its start in local time (CI runs in Asia/Tokyo).
+        Assert.Equal(TimeZoneInfo.ConvertTime(listed[0].StartedAt, TimeZoneInfo.Local).ToString("yyyy/MM/dd HH:mm"), listed[0].Title);
         Assert.Equal([older], (await logs.ListSessionsAsync("天気の")).Select(x => x.Id));
         Assert.Equal([newer], (await logs.ListSessionsAsync("ミケ")).Select(x => x.Id));
         Assert.Equal([("あなた", "天気はどう？"), ("ときの", "晴れです"), ("あなた", "傘はいる？"), ("ときの", "いりません")],

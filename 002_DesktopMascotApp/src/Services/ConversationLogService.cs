@@ -32,7 +32,7 @@ public sealed class ConversationLogService(IDbContextFactory<MascotDbContext> co
 
         // SQLite cannot order DateTimeOffset, so the sessions are ordered after loading.
         var sessions = (await q.ToListAsync(cancellationToken)).OrderByDescending(x => x.StartedAt)
-            .Select(x => new LogSessionItem(x.Id, x.StartedAt, x.Title ?? x.StartedAt.ToString("yyyy/MM/dd HH:mm")))
+            .Select(x => new LogSessionItem(x.Id, x.StartedAt, x.Title ?? x.StartedAt.ToLocalTime().ToString("yyyy/MM/dd HH:mm")))
             .ToList();
         return sessions;
     }

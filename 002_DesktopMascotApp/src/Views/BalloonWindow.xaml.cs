@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -101,6 +102,13 @@ public partial class BalloonWindow : Window
         // Positioning waits for Loaded priority so the new content has been measured and the
         // native window rect reflects the final size.
         Dispatcher.BeginInvoke(FollowMascot, System.Windows.Threading.DispatcherPriority.Loaded);
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        // Hidden rather than closed, so later replies and scripts can show it again.
+        e.Cancel = true;
+        Hide();
     }
 
     private void ScheduleFollowMascot()
