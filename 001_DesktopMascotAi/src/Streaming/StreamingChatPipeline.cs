@@ -32,27 +32,35 @@ public sealed class StreamingChatPipeline
             SingleReader = true,
             SingleWriter = true
         });
-        var producer = ProduceAsync(client, request, channel.Writer, cancellationToken);
-
-        // Returns false after the producer completes the writer and the channel drains; a faulted
-        // completion rethrows the producer's error here.
-        while (await channel.Reader.WaitToReadAsync(cancellationToken))
+        // Linked, so a consumer that stops early also stops the producer.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var producer = ProduceAsync(client, request, channel.Writer, stop.Token);
+        try
         {
-            var buffer = new List<ChatDelta>();
-            if (channel.Reader.TryRead(out var first)) buffer.Add(first);
+            // Returns false after the producer completes the writer and the channel drains; a faulted
+            // completion rethrows the producer's error here.
+            while (await channel.Reader.WaitToReadAsync(cancellationToken))
+            {
+                var buffer = new List<ChatDelta>();
+                if (channel.Reader.TryRead(out var first)) buffer.Add(first);
 
-            // Skips the delay once the stream has ended, so the final notification is not held
-            // back by one interval.
-            if (!buffer.Any(x => x is ChatDelta.Completed or ChatDelta.Failed) && FlushInterval > TimeSpan.Zero)
-                await Task.Delay(FlushInterval, cancellationToken);
+                // Skips the delay once the stream has ended, so the final notification is not held
+                // back by one interval.
+                if (!buffer.Any(x => x is ChatDelta.Completed or ChatDelta.Failed) && FlushInterval > TimeSpan.Zero)
+                    await Task.Delay(FlushInterval, cancellationToken);
 
-            while (channel.Reader.TryRead(out var next)) buffer.Add(next);
-            if (buffer.Count > 0) yield return new ChatDeltaBatch(buffer);
+                while (channel.Reader.TryRead(out var next)) buffer.Add(next);
+                if (buffer.Count > 0) yield return new ChatDeltaBatch(buffer);
+            }
+
+            // Observes the producer task so it is not left running unobserved after the reader
+            // finishes.
+            await producer;
         }
-
-        // Observes the producer task so it is not left running unobserved after the reader
-        // finishes.
-        await producer;
+        finally
+        {
+            stop.Cancel();
+        }
     }
 
     private static async Task ProduceAsync(
