@@ -70,7 +70,16 @@ public sealed class EffectRunner
             completion.TrySetResult();
         };
 
-        lock (_running) _running.Add(running);
+        RunningAnimation[] replaced;
+        lock (_running)
+        {
+            // BeginAnimation replaces a running animation of the same property without raising its
+            // Completed, so the replaced entry is ended here.
+            replaced = [.. _running.Where(x => x.Target == target && x.Property == property)];
+            _running.RemoveAll(replaced.Contains);
+            _running.Add(running);
+        }
+        foreach (var previous in replaced) previous.Completion.TrySetCanceled();
         // The character stays non-interactive until the last running animation is removed.
         _state.SetInteractive(false, ChangeSource.System);
         target.BeginAnimation(property, animation);

@@ -133,15 +133,22 @@ public sealed class ChatViewModel : INotifyPropertyChanged
         {
             await using var scope = _scopeFactory.CreateAsyncScope();
             var repository = scope.ServiceProvider.GetRequiredService<IConversationRepository>();
-            var messages = await repository.GetRecentMessagesAsync(sessionId, 100, cancellationToken);
-            if (_settings.Memory.EnableFactExtraction && messages.Count > 0)
+            try
             {
-                // Facts are extracted from at most the last 10 of the 100 loaded messages.
-                var recent = messages.TakeLast(10).Select(ToChatMessage).ToArray();
-                await CreateFactExtractor(scope.ServiceProvider).ExtractAsync(_settings.Character.ActiveCharacterId, recent, messages[^1].Id, cancellationToken);
+                var messages = await repository.GetRecentMessagesAsync(sessionId, 100, cancellationToken);
+                if (_settings.Memory.EnableFactExtraction && messages.Count > 0)
+                {
+                    // Facts are extracted from at most the last 10 of the 100 loaded messages.
+                    var recent = messages.TakeLast(10).Select(ToChatMessage).ToArray();
+                    await CreateFactExtractor(scope.ServiceProvider).ExtractAsync(_settings.Character.ActiveCharacterId, recent, messages[^1].Id, cancellationToken);
+                }
+                if (_settings.Memory.EnableSummarization && messages.Count > 0) await CreateSummaryGenerator(scope.ServiceProvider).GenerateAsync(sessionId, cancellationToken);
             }
-            if (_settings.Memory.EnableSummarization && messages.Count > 0) await CreateSummaryGenerator(scope.ServiceProvider).GenerateAsync(sessionId, cancellationToken);
-            await repository.EndSessionAsync(sessionId, cancellationToken);
+            finally
+            {
+                // Ended even when the memory work fails, as a cleared session is never processed again.
+                await repository.EndSessionAsync(sessionId, cancellationToken);
+            }
         }
         catch (Exception ex) { Log.Warning(ex, "会話終了時の記憶処理に失敗しました"); }
     }
@@ -149,9 +156,8 @@ public sealed class ChatViewModel : INotifyPropertyChanged
     private async Task RunPeriodicMemoryTasksAsync(IServiceProvider services, Guid sessionId, CancellationToken cancellationToken)
     {
         var repository = services.GetRequiredService<IConversationRepository>();
-        var messages = await repository.GetRecentMessagesAsync(sessionId, 100, cancellationToken);
-        // Turns are counted as distinct turn IDs among at most 100 recent messages, so the count
-        // stops growing once a session passes 100 messages.
+        var messages = await repository.GetRecentMessagesAsync(sessionId, int.MaxValue, cancellationToken);
+        // Turns are counted as distinct turn IDs among all of the session's live messages.
         var turns = messages.Select(x => x.TurnId).Distinct().Count();
         // Runs every 5 turns, for example at 5, 10 and 15.
         if (_settings.Memory.EnableFactExtraction && turns % 5 == 0)

@@ -87,6 +87,9 @@ public partial class MascotWindow : Window
             if (_viewModel.IsInteractive && e.ButtonState == MouseButtonState.Pressed)
             {
                 DragMove();
+                // The drag loop consumes the button release, so the up handlers (the position save,
+                // a script's click wait) are raised here once it returns.
+                RaiseEvent(new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, MouseButton.Left) { RoutedEvent = MouseLeftButtonUpEvent });
             }
         };
         MouseLeftButtonUp += async (_, _) =>
