@@ -368,7 +368,7 @@ public sealed class Parser
         {
             // mascot and balloon must end right after ')', with nothing after them.
             RequireEnd();
-            if (arguments.Count is < 1 or > 4)
+            if (arguments.Count is not (1 or 2 or 4))
             {
                 throw Error("mascot() の引数は 1、2、4 個です", declaration.Position);
             }

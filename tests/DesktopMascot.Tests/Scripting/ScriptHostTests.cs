@@ -116,6 +116,8 @@ public sealed class ScriptHostTests : IDisposable
         var unclosed = new ScriptCompiler().Compile("#if (true)\nx\n", "u.mct");
         Assert.False(unclosed.Success);
         Assert.Equal(("MCT0202", 1), (unclosed.Diagnostics[0].Code, unclosed.Diagnostics[0].Line));
+        var threeArguments = new ScriptCompiler().Compile("#mascot(\"tokino\", \"smile.png\", 10)\n", "m.mct");
+        Assert.Equal("mascot() の引数は 1、2、4 個です", Assert.Single(threeArguments.Diagnostics).Message);
     }
 
     [Fact]
