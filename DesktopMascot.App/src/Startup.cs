@@ -37,11 +37,10 @@ public static class Startup
     {
         ArgumentNullException.ThrowIfNull(args);
         ArgumentNullException.ThrowIfNull(paths);
-        var host = Host.CreateDefaultBuilder(args)
+        return Host.CreateDefaultBuilder(args)
             .UseSerilog()
         .ConfigureServices(services => ConfigureServices(services, paths, settingsStore, settings, AppLaunchOptions.Parse(args)))
             .Build();
-        return host;
     }
 
     private static void ConfigureServices(IServiceCollection services, AppPaths paths, SettingsStore settingsStore, AppSettings settings, AppLaunchOptions launchOptions)
@@ -79,7 +78,7 @@ public static class Startup
                 : new OpenAIEmbedder(apiKey, settings.Ai.EmbeddingModelId, 1536, OpenAiEndpoint(settings));
         });
         services.AddSingleton<VectorIndex>();
-        services.AddSingleton<DesktopMascot.Data.Repositories.FtsIndex>();
+        services.AddSingleton<FtsIndex>();
         services.AddSingleton<MemoryService>();
         services.AddSingleton<TrayIconHost>();
         services.AddSingleton<MonitorService>();
@@ -101,10 +100,10 @@ public static class Startup
                 return new UnavailableChatClient("openai", "missing_api_key", "OpenAI API キーが設定されていません。");
             }
             // Single throws if the settings hold no provider with id "openai", or more than one.
-            var provider1 = settings.Providers.Single(x => x.Id == "openai");
+            var openAi = settings.Providers.Single(x => x.Id == "openai");
             // Only models with a "chat" or "summarize" role are offered to the client; other roles
             // are skipped.
-            var descriptors = provider1.Models.Where(x => x.Roles.Contains("chat") || x.Roles.Contains("summarize"))
+            var descriptors = openAi.Models.Where(x => x.Roles.Contains("chat") || x.Roles.Contains("summarize"))
                 .Select(x => new ModelDescriptor(x.Id, x.DisplayName, x.ContextWindow, x.MaxOutput, x.Streaming, x.ToolUse, x.StructuredOutput))
                 .ToArray();
             // Layering order: tool calls wrap the resilient client, which wraps the raw client, so

@@ -164,7 +164,7 @@ public sealed class AppScriptRuntime : IScriptRuntime, IScriptEnvironment, IScri
     /// <summary>
     /// Any name other than "balloon" reports the mascot window's bounds.
     /// </summary>
-    public async Task<ScriptObjectBounds> GetBoundsAsync(string? name, CancellationToken ct) => await _mascot.Dispatcher.InvokeAsync(() => { var w = name == "balloon" ? (Window)_balloon : _mascot; return new ScriptObjectBounds((long)w.Left, (long)w.Top, (long)w.ActualWidth, (long)w.ActualHeight); });
+    public async Task<ScriptObjectBounds> GetBoundsAsync(string? name, CancellationToken ct) => await _mascot.Dispatcher.InvokeAsync(() => { var window = name == "balloon" ? (Window)_balloon : _mascot; return new ScriptObjectBounds((long)window.Left, (long)window.Top, (long)window.ActualWidth, (long)window.ActualHeight); });
     public async Task MoveAsync(string? name, long x, long y, int? durationMs, CancellationToken ct)
     {
         var window = name == "balloon" ? (Window)_balloon : _mascot;

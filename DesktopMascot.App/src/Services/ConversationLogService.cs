@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using DesktopMascot.Core.Ai;
 using DesktopMascot.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -31,10 +32,9 @@ public sealed class ConversationLogService(IDbContextFactory<MascotDbContext> co
         }
 
         // SQLite cannot order DateTimeOffset, so the sessions are ordered after loading.
-        var sessions = (await q.ToListAsync(cancellationToken)).OrderByDescending(x => x.StartedAt)
+        return (await q.ToListAsync(cancellationToken)).OrderByDescending(x => x.StartedAt)
             .Select(x => new LogSessionItem(x.Id, x.StartedAt, x.Title ?? x.StartedAt.ToLocalTime().ToString("yyyy/MM/dd HH:mm")))
             .ToList();
-        return sessions;
     }
 
     /// <summary>会話を開く。有効なターンのメッセージを順に返す。</summary>
@@ -44,17 +44,16 @@ public sealed class ConversationLogService(IDbContextFactory<MascotDbContext> co
         await using var db = await contexts.CreateDbContextAsync(cancellationToken);
 
         // メッセージは有効なターン(DeletedAt が null のもの)にぶら下がったものだけを出す。
-        var rows = (await (
+        return (await (
             from message in db.Messages
             join turn in db.Turns on message.TurnId equals turn.Id
             where turn.SessionId == sessionId && turn.DeletedAt == null
             orderby turn.TurnIndex, message.Seq
             select new { message, turn }).ToListAsync(cancellationToken))
             .Select(x => new LogMessageItem(
-                x.message.Role == 1 ? "あなた" : "ときの",
+                x.message.Role == (int)MessageRole.User ? "あなた" : "ときの",
                 x.message.Content,
                 x.message.CreatedAt)).ToList();
-        return rows;
     }
 
     public async Task DeleteSessionAsync(Guid sessionId, CancellationToken cancellationToken = default)
@@ -63,8 +62,8 @@ public sealed class ConversationLogService(IDbContextFactory<MascotDbContext> co
         var now = DateTimeOffset.UtcNow;
         // SingleAsync throws when no session has this id. A session that was already deleted is
         // still found and gets a new DeletedAt.
-        var s = await db.Sessions.SingleAsync(x => x.Id == sessionId, cancellationToken);
-        s.DeletedAt = now;
+        var session = await db.Sessions.SingleAsync(x => x.Id == sessionId, cancellationToken);
+        session.DeletedAt = now;
         // Turns are updated in the database right away, before SaveChangesAsync writes the
         // session's DeletedAt, and the two are not wrapped in one transaction. So if the save
         // fails, the turns stay marked deleted while the session is not.

@@ -9,7 +9,7 @@ public sealed class WpfToolConfirmation : IToolConfirmation
     {
         // MessageBox must run on the UI thread. The token is not passed through, so an open dialog
         // waits for the user's answer.
-        return await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+        return await Application.Current.Dispatcher.InvokeAsync(() =>
         {
             var result = MessageBox.Show($"AI が次のツールを実行しようとしています。\n{toolName}\n\n{argumentsJson}",
                 "ツール実行の確認", MessageBoxButton.YesNo, MessageBoxImage.Warning);

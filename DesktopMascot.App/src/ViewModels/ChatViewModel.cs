@@ -103,10 +103,9 @@ public sealed class ChatViewModel : INotifyPropertyChanged
         catch (OperationCanceledException) { _balloon.Cancel(); }
         catch (Exception ex)
         {
-            var id = Guid.NewGuid();
             // The log ID is the first 12 hex digits of a new GUID, shared between the log entry
             // and the message shown to the user.
-            var logId = id.ToString("N")[..12];
+            var logId = Guid.NewGuid().ToString("N")[..12];
             Log.Error(ex, "チャット要求に失敗しました。ログID: {LogId}", logId);
             var presentation = _errorPresenter.Present(ex, logId);
             _balloon.Fail(presentation.Message, presentation.Expression);
