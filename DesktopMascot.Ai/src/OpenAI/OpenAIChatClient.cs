@@ -93,7 +93,7 @@ public sealed class OpenAIChatClient : IChatClient
         public string Id { get; set; } = string.Empty;
         public StringBuilder Name { get; } = new();
         public StringBuilder Arguments { get; } = new();
-        public DesktopMascot.Core.Ai.ToolCall ToToolCall() => new(Id, Name.ToString(), Arguments.ToString());
+        public ToolCall ToToolCall() => new(Id, Name.ToString(), Arguments.ToString());
     }
 
     private static IReadOnlyList<global::OpenAI.Chat.ChatMessage> MapMessages(ChatRequest request)
