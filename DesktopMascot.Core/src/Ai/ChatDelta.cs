@@ -1,6 +1,6 @@
 namespace DesktopMascot.Core.Ai;
 
-/// <summary>Streaming events emitted by IChatModel. Providers normalize their wire
+/// <summary>Streaming events emitted by IChatClient. Providers normalize their wire
 /// protocol (Anthropic SSE, OpenAI deltas) into this one shape.</summary>
 public abstract record ChatDelta
 {
